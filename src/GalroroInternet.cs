@@ -234,6 +234,9 @@ public static class GalroroInternet
                 // ends the loop below. A single wait can therefore run past the deadline.
                 udp.Client.ReceiveTimeout = esperaMs;
                 IPEndPoint destino = new(IPAddress.Parse("239.255.255.250"), 1900);
+                // GALRORO_ROUTER (host:puerto) manda la búsqueda a otro lado, útil para probar contra un router local.
+                string[] router = (Environment.GetEnvironmentVariable("GALRORO_ROUTER") ?? "").Trim().Split(':');
+                if (router.Length == 2) destino = new(IPAddress.Parse(router[0]), int.Parse(router[1]));
                 byte[] pedido = Encoding.ASCII.GetBytes(BusquedaSsdp);
                 udp.Send(pedido, pedido.Length, destino);
                 DateTime hasta = DateTime.UtcNow.AddMilliseconds(esperaMs);

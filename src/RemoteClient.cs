@@ -34,12 +34,9 @@ public sealed class RemoteClient
         {
             if (Clients.TryGetValue(key, out var existing)) return existing;
 
-            var client = new HttpClient(new SocketsHttpHandler
+            var client = new HttpClient(new HttpClientHandler
             {
-                PooledConnectionLifetime = TimeSpan.FromMinutes(5),
-                SslOptions = new SslClientAuthenticationOptions
-                {
-                    RemoteCertificateValidationCallback = (_, cert, _, _) =>
+                    ServerCertificateCustomValidationCallback = (_, cert, _, _) =>
                     {
                         if (cert is null) return false;
                         var fp = Convert.ToHexString(SHA256.HashData(cert.GetRawCertData())).ToLowerInvariant();
@@ -54,7 +51,6 @@ public sealed class RemoteClient
                         return CryptographicOperations.FixedTimeEquals(
                             Encoding.ASCII.GetBytes(fp), Encoding.ASCII.GetBytes(pinned));
                     },
-                },
             })
             {
                 // Bajar una película entera no puede tener un límite de tiempo total corto,
@@ -436,8 +432,8 @@ public sealed class RemoteClient
         Directory.CreateDirectory(Path.GetDirectoryName(localPath)!);
         long done = resumeFrom;
 
-        await using (var input = await res.Content.ReadAsStreamAsync(ct))
-        await using (var output = new FileStream(partPath,
+        using (var input = await res.Content.ReadAsStreamAsync(ct))
+        using (var output = new FileStream(partPath,
             resumeFrom > 0 ? FileMode.OpenOrCreate : FileMode.Create,
             FileAccess.Write, FileShare.None, BufferSize))
         {
@@ -494,8 +490,8 @@ public sealed class RemoteClient
     private static async Task<string> Sha256Async(string path, CancellationToken ct)
     {
         using var sha = SHA256.Create();
-        await using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, useAsync: true);
-        var hash = await sha.ComputeHashAsync(fs, ct);
+        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize, useAsync: true);
+        var hash = sha.ComputeHash(fs);
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
 
@@ -506,17 +502,18 @@ public sealed class RemoteClient
         NegarSiEsSoloLectura(remoteDir);
         var info = new FileInfo(localPath);
         var total = info.Length;
-        await using var source = new FileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize);
+        using var source = new FileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.Read, BufferSize);
         using var req = Request(HttpMethod.Post, Base + EncodePath(remoteDir));
         var content = new ProgressStreamContent(source, total, progress, BufferSize);
         content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
         content.Headers.ContentLength = total;
         req.Content = content;
-        req.Headers.TryAddWithoutValidation("X-Filename", name ?? info.Name);
+        // Una cabecera sólo lleva ASCII: el nombre va escapado como en la dirección.
+        req.Headers.TryAddWithoutValidation("X-Filename", Uri.EscapeDataString(name ?? info.Name));
         req.Headers.TryAddWithoutValidation("X-Galroro-Sha256", await Sha256Async(localPath, ct));
 
         using var res = await Http.SendAsync(req, ct);
-        if (res.StatusCode == HttpStatusCode.UnprocessableEntity)
+        if (res.StatusCode == (HttpStatusCode)422)
             throw new CorruptTransferException("El otro equipo recibió el archivo dañado");
         ThrowForStatus(res);
     }

@@ -62,11 +62,11 @@ public sealed class SenalDialog : Form
         botones.Controls.Add(aceptar);
         botones.Controls.Add(cancelar);
         // The reset button is only shown when the current address differs from the built-in one.
-        if (actual != "https://senal.example:45443") botones.Controls.Add(valores);
+        if (actual != GalroroInternet.LibretaDeFabrica) botones.Controls.Add(valores);
         grid.Controls.Add(botones, 0, 3);
 
         // Resetting only fills the box; nothing is kept until Aceptar validates it.
-        valores.Click += (_, _) => _campo.Text = "https://senal.example:45443";
+        valores.Click += (_, _) => _campo.Text = GalroroInternet.LibretaDeFabrica;
         aceptar.Click += (_, _) =>
         {
             var dir = _campo.Text.Trim().TrimEnd('/');

@@ -560,8 +560,8 @@ public sealed class TransferQueue
 
         var total = new FileInfo(job.SourcePath).Length;
         long done = 0;
-        await using (var input = new FileStream(job.SourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true))
-        await using (var output = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
+        using (var input = new FileStream(job.SourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true))
+        using (var output = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
         {
             var buffer = new byte[64 * 1024];
             int read;
