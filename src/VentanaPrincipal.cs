@@ -19,6 +19,7 @@ public sealed class VentanaPrincipal : Form
     private readonly ToolStripButton[] _soloEnEquipos;
     private readonly System.Windows.Forms.Timer _pedidos = new() { Interval = 1000 };
     private bool _preguntando;
+    private bool _colaOcupada;
 
     /// <summary>Dónde se está mirando: <c>null</c> es este equipo.</summary>
     private RemoteClient? _equipo;
@@ -136,7 +137,15 @@ public sealed class VentanaPrincipal : Form
 
     private void AlRegistrar(string linea) => EnLaVentana(() => _log.AppendText(linea + Environment.NewLine));
 
-    private void AlCambiarLaCola() => EnLaVentana(() => { RefrescarTransferencias(); MostrarDonde(); });
+    private void AlCambiarLaCola() => EnLaVentana(async () =>
+    {
+        RefrescarTransferencias();
+        MostrarDonde();
+        // Cuando la cola termina, la carpeta abierta muestra lo que llegó o se fue.
+        var termino = _colaOcupada && !_cola.IsBusy;
+        _colaOcupada = _cola.IsBusy;
+        if (termino) await Ir(_equipo, _ruta);
+    });
 
     /// <summary>Lo que llega de otros hilos se hace en el de la ventana.</summary>
     private void EnLaVentana(Action accion)
@@ -325,8 +334,10 @@ public sealed class VentanaPrincipal : Form
         if (bytes is null) { Avisar("sin vista previa"); return; }
         var imagen = Image.FromStream(new MemoryStream(bytes));
         var ventana = new Form { Text = archivo.Name, ClientSize = imagen.Size, StartPosition = FormStartPosition.CenterParent };
-        ventana.Controls.Add(new PictureBox { Dock = DockStyle.Fill, Image = imagen, SizeMode = PictureBoxSizeMode.Zoom });
         Vestuario.Vestir(ventana);
+        // De fondo y no en un PictureBox: en Mono el PictureBox de una ventana nueva a veces no se pinta.
+        ventana.BackgroundImage = imagen;
+        ventana.BackgroundImageLayout = ImageLayout.Zoom;
         ventana.Show(this);
     }
 
@@ -455,8 +466,11 @@ public sealed class VentanaPrincipal : Form
             foreach (ListViewItem i in lista.SelectedItems) GalroroAuth.Revoke((string)i.Tag);
             Llenar();
         };
+        var cerrar = new Button { Text = "Cerrar", Dock = DockStyle.Bottom, DialogResult = DialogResult.Cancel };
+        ventana.CancelButton = cerrar;
         ventana.Controls.Add(lista);
         ventana.Controls.Add(revocar);
+        ventana.Controls.Add(cerrar);
         Llenar();
         Vestuario.Vestir(ventana);
         ventana.ShowDialog(this);
