@@ -343,7 +343,6 @@ public sealed class FileHttpServer(Func<IReadOnlyList<CarpetaCompartida>> carpet
                 var b = red.ReadByte();
                 if (b < 0) return bytes.Count == 0 ? null : Encoding.UTF8.GetString(bytes.ToArray());
                 if (b == '\n') return Encoding.UTF8.GetString(bytes.ToArray()).TrimEnd('\r');
-                if (bytes.Count > 16384) throw new IOException("línea demasiado larga");
                 bytes.Add((byte)b);
             }
         }
