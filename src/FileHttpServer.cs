@@ -146,31 +146,31 @@ public sealed class FileHttpServer(Func<IReadOnlyList<CarpetaCompartida>> carpet
     {
         if (pedido.Metodo == "GET")
         {
-            var id = pedido.Query.TryGetValue("id", out var v) ? v : "";
-            var estado = GalroroAuth.StateOf(id);
-            return estado == "granted" && GalroroAuth.GrantForId(id) is { } g
+            var quien = pedido.Query.TryGetValue("id", out var v) ? v : "";
+            var estado = GalroroAuth.StateOf(quien);
+            return estado == "granted" && GalroroAuth.GrantForId(quien) is { } g
                 ? Json(200, new { state = estado, token = g.Token, level = g.Level })
                 : Json(200, new { state = estado });
         }
         if (pedido.Metodo != "POST") return Json(405, new { error = "metodo" });
 
-        string id2, nombre;
+        string id, nombre;
         try
         {
             using var doc = JsonDocument.Parse(pedido.CuerpoEntero());
-            id2 = doc.RootElement.TryGetProperty("id", out var i) ? i.GetString() ?? "" : "";
+            id = doc.RootElement.TryGetProperty("id", out var i) ? i.GetString() ?? "" : "";
             nombre = doc.RootElement.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "";
         }
         catch (Exception e) when (e is JsonException or InvalidOperationException) { return Json(400, new { error = "json" }); }
-        if (string.IsNullOrWhiteSpace(id2)) return Json(400, new { error = "id" });
+        if (string.IsNullOrWhiteSpace(id)) return Json(400, new { error = "id" });
 
-        if (GalroroAuth.GrantForId(id2) is { } grant)
+        if (GalroroAuth.GrantForId(id) is { } grant)
             return Json(200, new { state = "granted", token = grant.Token, level = grant.Level });
-        if (!GalroroAuth.IsWaiting(id2))
+        if (!GalroroAuth.IsWaiting(id))
         {
-            if (!GalroroAuth.Submit(new GalroroAuth.Request(id2, nombre.IfBlank(id2), remoto)))
+            if (!GalroroAuth.Submit(new GalroroAuth.Request(id, nombre.IfBlank(id), remoto)))
                 return Json(429, new { error = "too_many_requests" });
-            log($"«{nombre.IfBlank(id2)}» ({remoto}) pide acceso");
+            log($"«{nombre.IfBlank(id)}» ({remoto}) pide acceso");
         }
         return Json(200, new { state = "pending" });
     }
