@@ -168,9 +168,10 @@ public sealed class FileHttpServer(Func<IReadOnlyList<CarpetaCompartida>> carpet
             return Json(200, new { state = "granted", token = grant.Token, level = grant.Level });
         if (!GalroroAuth.IsWaiting(id))
         {
-            if (!GalroroAuth.Submit(new GalroroAuth.Request(id, nombre.IfBlank(id), remoto)))
+            var quien = nombre.IfBlank(id);
+            if (!GalroroAuth.Submit(new GalroroAuth.Request(id, quien, remoto)))
                 return Json(429, new { error = "too_many_requests" });
-            log($"«{nombre.IfBlank(id)}» ({remoto}) pide acceso");
+            log($"«{quien}» ({remoto}) pide acceso");
         }
         return Json(200, new { state = "pending" });
     }

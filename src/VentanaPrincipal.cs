@@ -272,12 +272,13 @@ public sealed class VentanaPrincipal : Form
         var dos = host.LastIndexOf(':');
         if (dos > 0 && int.TryParse(host.Substring(dos + 1), out var p)) { puerto = p; host = host.Substring(0, dos); }
 
-        _estado.Text = $"Buscando {host}:{puerto}…";
+        var clave = $"{host}:{puerto}";
+        _estado.Text = $"Buscando {clave}…";
         var info = await RemoteClient.ProbeAsync(host, puerto);
         _estado.Text = "";
-        if (info is null) { Avisar($"No se puede llegar a {host}:{puerto}."); return; }
-        if (!_equipos.TryGetValue($"{host}:{puerto}", out var equipo))
-            _equipos[$"{host}:{puerto}"] = equipo = new RemoteClient(host, puerto, info.Name);
+        if (info is null) { Avisar($"No se puede llegar a {clave}."); return; }
+        if (!_equipos.TryGetValue(clave, out var equipo))
+            _equipos[clave] = equipo = new RemoteClient(host, puerto, info.Name);
         if (!equipo.HasToken && !await Vincular(equipo)) return;
         await Ir(equipo, "/");
     }
