@@ -537,7 +537,7 @@ public sealed class TransferQueue
         // share one temp path.
         var half = job.Size > 0 ? job.Size / 2 : 0;
         await ConEquipoAsync(job.Target!, () => job.Target!.UploadAsync(temp, job.TargetDir, (sent, _) =>
-            progress(half + sent / 2, job.Size), ct, job.DestName));
+            progress(half + (sent + 1) / 2, job.Size), ct, job.DestName));
 
         try { File.Delete(temp); } catch { /* best-effort */ }
     }

@@ -15,26 +15,26 @@ public class TransferenciasTests
             var nombreB = "/" + Path.GetFileName(buzonB);
             var local = Banco.Carpeta();
             var otraLocal = Banco.Carpeta();
-            Banco.Escribir(Path.Combine(buzonA, "de-a.txt"), "de A");
+            Banco.Escribir(Path.Combine(buzonA, "de-a.txt"), "de A.");
             Banco.Escribir(Path.Combine(buzonB, "de-a.txt"), "ya estaba");
             Banco.Escribir(Path.Combine(local, "de-aca.txt"), "de acá");
             Banco.Escribir(Path.Combine(otraLocal, "de-aca.txt"), "ya estaba");
 
             var cola = new TransferQueue();
             cola.Enqueue([
-                new TransferQueue.Job { Name = "de-a.txt", Source = equipoA, SourcePath = nombreA + "/de-a.txt", TargetDir = local, Size = 4 },
-                new TransferQueue.Job { Name = "de-aca.txt", Target = equipoA, SourcePath = Path.Combine(local, "de-aca.txt"), TargetDir = nombreA },
-                new TransferQueue.Job { Name = "de-aca.txt", SourcePath = Path.Combine(local, "de-aca.txt"), TargetDir = otraLocal },
-                new TransferQueue.Job { Name = "de-a.txt", Source = equipoA, Target = equipoB, SourcePath = nombreA + "/de-a.txt", TargetDir = nombreB, Size = 4,
+                new TransferQueue.Job { Name = "de-a.txt", Source = equipoA, SourcePath = nombreA + "/de-a.txt", TargetDir = local, Size = 5 },
+                new TransferQueue.Job { Name = "de-aca.txt", Target = equipoA, SourcePath = Path.Combine(local, "de-aca.txt"), TargetDir = nombreA, Size = 7 },
+                new TransferQueue.Job { Name = "de-aca.txt", SourcePath = Path.Combine(local, "de-aca.txt"), TargetDir = otraLocal, Size = 7 },
+                new TransferQueue.Job { Name = "de-a.txt", Source = equipoA, Target = equipoB, SourcePath = nombreA + "/de-a.txt", TargetDir = nombreB, Size = 5,
                     DestName = TransferQueue.NextFreeName((await equipoB.ListAsync(nombreB)).Select(e => e.Name).ToList(), "de-a.txt") },
             ]);
             await Banco.Vaciar(cola);
 
-            Assert.All(cola.Jobs, j => Assert.Equal(TransferQueue.JobState.Done, j.State));
-            Assert.Equal("de A", File.ReadAllText(Path.Combine(local, "de-a.txt")));
+            Assert.All(cola.Jobs, j => Assert.Equal((TransferQueue.JobState.Done, j.Size), (j.State, j.Transferred)));
+            Assert.Equal("de A.", File.ReadAllText(Path.Combine(local, "de-a.txt")));
             Assert.Equal("de acá", File.ReadAllText(Path.Combine(buzonA, "de-aca.txt")));
             Assert.Equal("de acá", File.ReadAllText(Path.Combine(otraLocal, "de-aca (1).txt")));
-            Assert.Equal("de A", File.ReadAllText(Path.Combine(buzonB, "de-a (1).txt")));
+            Assert.Equal("de A.", File.ReadAllText(Path.Combine(buzonB, "de-a (1).txt")));
             Assert.Equal("esta PC → " + equipoA.Label, cola.Jobs[1].Route);
 
             cola.ClearFinished();
