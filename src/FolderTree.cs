@@ -77,7 +77,10 @@ public sealed class FolderTree : UserControl
             _tree.SelectedNode = e.Node;
             if (e.Button == MouseButtons.Right)
             {
-                MenuDe(e.Node).Show(_tree, e.Location);
+                var menu = MenuDe(e.Node);
+                // Se suelta al cerrarse, después del clic en su opción, para no juntar menús.
+                menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
+                menu.Show(_tree, e.Location);
                 return;
             }
             // Only nodes holding an Entrada have a path; the empty placeholder is never drawn, so

@@ -104,8 +104,9 @@ public static class GalroroAuth
 
     private static void SaveLocked()
     {
+        // Si no se pudo escribir, lo de memoria vuelve a ser lo del disco y el que llamó se entera.
         try { File.WriteAllText(StorePath, JsonSerializer.Serialize(Grants, StoreOpts)); }
-        catch { }
+        catch { Refrescar(); throw; }
     }
 
     public static Grant? GrantForToken(string token)

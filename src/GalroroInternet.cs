@@ -405,22 +405,30 @@ public static class GalroroInternet
         {
             string ip = IpLocal();
 
-            _router = Router.Buscar();
-            if (_router is null)
+            // Parar puede vaciar _router mientras se busca o se abre: de acá en más vale el de este hilo.
+            var router = _router = Router.Buscar();
+            if (router is null)
             {
                 _log("El router no habla UPnP: no puedo abrir el puerto solo.");
             }
             else
             {
-                string? error = _router.Abrir(_puerto, ip);
+                string? error = router.Abrir(_puerto, ip);
                 if (error is not null)
                 {
                     _log($"El router no quiso abrir el {_puerto}: {error}");
                     _router = null;
                 }
+                else if (_parar.IsSet)
+                {
+                    // Parar llegó antes de que el puerto quedara abierto: lo cierra este hilo.
+                    router.Cerrar(_puerto);
+                    _log($"Puerto {_puerto} cerrado");
+                    return;
+                }
                 else
                 {
-                    IpPublica = _router.IpPublica();
+                    IpPublica = router.IpPublica();
                     _log($"Puerto {_puerto} abierto, me ven en {IpPublica ?? "(no sé)"}");
                 }
             }

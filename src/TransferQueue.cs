@@ -241,16 +241,15 @@ public sealed class TransferQueue
                     // se cuenta como reintento, pero la espera es acotada.
                     lastError = rg.Message; // queda de último mensaje si todo fracasa
                     ultimoFallo = rg;
-                    // For a PC to PC job the source is the side waited for, even when the ringing
-                    // came from the target.
-                    var equipoEsperado = job.Source ?? job.Target;
-                    if (equipoEsperado == null) break;
+                    // De PC a PC se espera a los dos lados: el que no suena contesta enseguida.
+                    var equiposEsperados = new[] { job.Source, job.Target }.Where(c => c != null).ToList();
+                    if (equiposEsperados.Count == 0) break;
                     if (++esperasDeTimbre > MaxDoorbellWaits) break;
                     // Undoing the increment keeps doorbell waits out of the MaxAttempts budget;
                     // MaxDoorbellWaits bounds them separately, so a job can make up to 3 real
                     // attempts plus 3 waits.
                     job.Attempts--; // la espera no es un reintento
-                    try { await equipoEsperado.WaitUntilAnsweredAsync(null, ct); }
+                    try { foreach (var equipo in equiposEsperados) await equipo!.WaitUntilAnsweredAsync(null, ct); }
                     catch (OperationCanceledException) { aborted = true; break; }
                     catch (RemoteClient.RingingException) { break; } // no aparece
                     // aparece: vuelta al while y se reintenta

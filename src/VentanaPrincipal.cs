@@ -446,6 +446,7 @@ public sealed class VentanaPrincipal : Form
             });
             _compartir.Log($"«{pedido.Name}»: {respuesta ?? "Rechazar"}");
         }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Avisar($"No se pudo guardar el permiso: {e.Message}"); }
         finally { _preguntando = false; }
     }
 
@@ -464,7 +465,8 @@ public sealed class VentanaPrincipal : Form
         var revocar = new Button { Text = "Revocar", Dock = DockStyle.Bottom };
         revocar.Click += (_, _) =>
         {
-            foreach (ListViewItem i in lista.SelectedItems) GalroroAuth.Revoke((string)i.Tag);
+            try { foreach (ListViewItem i in lista.SelectedItems) GalroroAuth.Revoke((string)i.Tag); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Avisar($"No se pudo revocar: {e.Message}"); }
             Llenar();
         };
         var cerrar = new Button { Text = "Cerrar", Dock = DockStyle.Bottom, DialogResult = DialogResult.Cancel };

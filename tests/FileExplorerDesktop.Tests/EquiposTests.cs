@@ -34,9 +34,15 @@ public class EquiposTests
     [Fact]
     public async Task ElNombreDelEquipoLlegaAInfo()
     {
-        var (equipo, _, puerto) = Banco.Compartiendo();
+        // Mientras no contesta no se sabe si da vistas: se le vuelve a preguntar.
+        var puerto = Banco.PuertoLibre();
+        var cliente = new RemoteClient("127.0.0.1", puerto, "");
+        Assert.False(await cliente.DaVistasAsync());
+        var equipo = new ShareController();
+        Assert.Null(equipo.StartPorArgumentos(Banco.Carpeta(), puerto));
         try
         {
+            Assert.True(await cliente.DaVistasAsync());
             GalroroAuth.SetCustomDeviceName("  Sala  ");
             var info = await RemoteClient.ProbeAsync("127.0.0.1", puerto);
             Assert.Equal(("galroro", 2, "pc", "Sala", true, true), (info!.App, info.Proto, info.Type, info.Name, info.Vistas, info.RaizLista));
@@ -78,6 +84,10 @@ public class EquiposTests
         Assert.Null(GalroroAuth.GrantForToken(g.Token));
         File.WriteAllText(ruta, "{roto");
         Assert.True(GalroroAuth.GrantForToken("t0k3n")!.CanWrite);
+
+        // Sin poder escribir el archivo, la revocación no pasa por hecha.
+        using (new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.Read))
+            Assert.ThrowsAny<IOException>(() => GalroroAuth.Revoke("de-afuera"));
     }
 
     [Fact]
@@ -114,7 +124,7 @@ public class EquiposTests
     }
 
     /// <summary>Un servidor que contesta, en orden, lo que se le dio: hace de otro equipo con timbre.</summary>
-    private static int Contestador(Queue<(int Estado, string Cuerpo)> respuestas)
+    internal static int Contestador(Queue<(int Estado, string Cuerpo)> respuestas)
     {
         var oyente = new TcpListener(IPAddress.Loopback, 0);
         oyente.Start();
@@ -126,7 +136,11 @@ public class EquiposTests
                 using var ssl = new SslStream(tcp.GetStream());
                 ssl.AuthenticateAsServer(TlsIdentity.Certificate());
                 var lector = new StreamReader(ssl, Encoding.ASCII);
-                while (!string.IsNullOrEmpty(lector.ReadLine())) { }
+                string? linea;
+                var largo = 0;
+                while (!string.IsNullOrEmpty(linea = lector.ReadLine()))
+                    if (linea!.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) largo = int.Parse(linea[15..]);
+                lector.ReadBlock(new char[largo], 0, largo);   // lo que sube, para cerrar sin cortarle
                 var (estado, cuerpo) = respuestas.Dequeue();
                 ssl.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 {estado} X\r\nContent-Type: application/json\r\nContent-Length: {cuerpo.Length}\r\nConnection: close\r\n\r\n{cuerpo}"));
             }

@@ -28,6 +28,13 @@ public class InternetTests
             Assert.Empty(libreta.Equipos);
             Assert.Empty(router.Mapeos);
             Assert.Contains($"Puerto {puerto} cerrado", equipo.LogText);
+
+            // Apagado mientras todavía busca el router: el puerto que llegue a abrir se cierra igual.
+            var antes = equipo.LogText.Length;
+            equipo.CompartirPorInternet(true);
+            equipo.CompartirPorInternet(false);
+            for (var i = 0; i < 200 && equipo.LogText.IndexOf($"Puerto {puerto} cerrado", antes) < 0; i++) await Task.Delay(50);
+            Assert.Empty(router.Mapeos);
         }
         finally
         {

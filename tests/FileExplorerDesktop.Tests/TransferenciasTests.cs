@@ -73,6 +73,28 @@ public class TransferenciasTests
     }
 
     [Fact]
+    public async Task DePcAPcSeEsperaAlEquipoQueTocaElTimbre()
+    {
+        var (a, buzonA, puertoA) = Banco.Compartiendo();
+        try
+        {
+            var equipoA = await Banco.Vinculado(puertoA);
+            Banco.Escribir(Path.Combine(buzonA, "timbre.txt"), "ding");
+            // El destino suena al subirle y una vez más al preguntarle; después atiende y recibe.
+            var respuestas = new Queue<(int, string)>([(503, "{\"error\":\"timbre\"}"), (503, "{\"error\":\"timbre\"}"), (200, "[]"), (200, "{}")]);
+            var destino = new RemoteClient("127.0.0.1", EquiposTests.Contestador(respuestas), "");
+            var job = new TransferQueue.Job { Name = "timbre.txt", Source = equipoA, Target = destino,
+                SourcePath = $"/{Path.GetFileName(buzonA)}/timbre.txt", TargetDir = "/destino", Size = 4 };
+            var cola = new TransferQueue();
+            cola.Enqueue([job]);
+            await Banco.Vaciar(cola);
+            Assert.Equal(TransferQueue.JobState.Done, job.State);
+            Assert.Empty(respuestas);
+        }
+        finally { a.Stop(); }
+    }
+
+    [Fact]
     public async Task UnaBajadaSeRetomaDelPartYUnHashDistintoSeDescarta()
     {
         var (equipo, buzon, puerto) = Banco.Compartiendo();
