@@ -127,9 +127,9 @@ public sealed class RemoteClient
         if (_daVistas is { } v) return v;
         var info = await ProbeAsync(Host, Port, ct);
         if (info is null) return false;   // sin respuesta no se guarda nada: se vuelve a preguntar
-        _daVistas = info?.Vistas ?? false;
-        EsTelefono = info?.Type == "phone";
-        RaizEsLista = info is not null && (info.RaizLista || info.Type == "phone");
+        _daVistas = info.Vistas;
+        EsTelefono = info.Type == "phone";
+        RaizEsLista = info.RaizLista || info.Type == "phone";
         return _daVistas.Value;
     }
 
