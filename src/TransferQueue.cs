@@ -523,10 +523,10 @@ public sealed class TransferQueue
     private static async Task RelayAsync(Job job, Action<long, long> progress, CancellationToken ct)
     {
         var temp = Path.Combine(RelayTempDir(), job.Name);
-        var tamano = new FileInfo(temp);
+        var bajado = new FileInfo(temp);
         // Si el temporal ya está entero de un intento anterior, no se baja de
         // nuevo.
-        if (!tamano.Exists || job.Size <= 0 || tamano.Length != job.Size)
+        if (!bajado.Exists || job.Size <= 0 || bajado.Length != job.Size)
         {
             await ConEquipoAsync(job.Source!, () => job.Source!.DownloadAsync(
                 job.SourcePath, temp, job.Size, (sent, _) => progress(sent / 2, job.Size), ct));
