@@ -302,9 +302,6 @@ public sealed class TransferQueue
             // On cancellation the last failure is passed as null, so a cancelled job never marks a
             // machine as down.
             ContarComoEstaElEquipo(job, landed, aborted || ct.IsCancellationRequested ? null : ultimoFallo);
-
-            lastError = null;
-            ultimoFallo = null;
         }
 
         // Pruning again when the loop ends catches folders enqueued with no jobs at all, since
